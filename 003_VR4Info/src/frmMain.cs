@@ -87,7 +87,7 @@ namespace VR4Info
             // never read directly.
             if (optFTDI.Checked)
             {
-                this.MUT.InterfaceType = InterfaceType.FTDI;
+                this.MUT.InterfaceType = InterfaceType.FTDI_MODE;
                 AppendLog("FTDI mode...");
             }
             else

@@ -164,6 +164,39 @@ namespace J2534
 
 
         /// <summary>
+        /// Reads message(s) from the specified channel. On return msgs holds the messages read and
+        /// numMsgs their count.
+        /// </summary>
+        /// <param name="ChannelID"></param>
+        /// <param name="msgs"></param>
+        /// <param name="numMsgs">Input: how many to read at most</param>
+        /// <param name="timeout">miliseconds</param>
+        /// <returns>J2534Err</returns>
+        public J2534Err ReadMsgs(int ChannelID, ref PASSTHRU_MSG[] msgs, ref int numMsgs, int timeout)
+        {
+            int MsgSize = Marshal.SizeOf(typeof(PASSTHRU_MSG));
+            IntPtr ptrMsgs = Marshal.AllocHGlobal(numMsgs * MsgSize);
+
+            IntPtr ptrNumMsgs = Marshal.AllocHGlobal(4);
+            Marshal.WriteInt32(ptrNumMsgs, numMsgs);
+
+            J2534Err RetVal = (J2534Err)J2534Dll.ReadMsgs(ChannelID, ptrMsgs, ptrNumMsgs, timeout);
+            numMsgs = Marshal.ReadInt32(ptrNumMsgs);
+
+            msgs = new PASSTHRU_MSG[numMsgs];
+            for (int i = 0; i < numMsgs; i++)
+            {
+                msgs[i] = (PASSTHRU_MSG)Marshal.PtrToStructure(new IntPtr((long)ptrMsgs + (long)i * MsgSize), typeof(PASSTHRU_MSG));
+            }
+
+            Marshal.FreeHGlobal(ptrNumMsgs);
+            Marshal.FreeHGlobal(ptrMsgs);
+
+            return RetVal;
+        }
+
+
+        /// <summary>
         /// Sets up periodic message(s).
         /// </summary>
         /// <param name="ChannelID"></param>
@@ -428,6 +461,47 @@ namespace J2534
             Marshal.FreeHGlobal(ptrOutMsg);
             Marshal.FreeHGlobal(ptrInMsg);
             
+            return RetVal;
+        }
+
+
+        /// <summary>
+        /// Initiates the five-baud initialization on the address (ISO 9141) and returns the two
+        /// keywords the unit answers with
+        /// </summary>
+        /// <param name="ChannelID"></param>
+        /// <param name="Address"></param>
+        /// <param name="Keyword1"></param>
+        /// <param name="Keyword2"></param>
+        /// <returns></returns>
+        public J2534Err FiveBaudInit(int ChannelID, byte Address, ref byte Keyword1, ref byte Keyword2)
+        {
+            SBYTE_ARRAY Input = new SBYTE_ARRAY();
+            Input.NumOfBytes = 1;
+            Input.BytePtr = Marshal.AllocHGlobal(1);
+            Marshal.WriteByte(Input.BytePtr, Address);
+
+            SBYTE_ARRAY Output = new SBYTE_ARRAY();
+            Output.NumOfBytes = 2;
+            Output.BytePtr = Marshal.AllocHGlobal(2);
+
+            IntPtr ptrInput = Marshal.AllocHGlobal(Marshal.SizeOf(Input));
+            Marshal.StructureToPtr(Input, ptrInput, false);
+            IntPtr ptrOutput = Marshal.AllocHGlobal(Marshal.SizeOf(Output));
+            Marshal.StructureToPtr(Output, ptrOutput, false);
+
+            J2534Err RetVal = (J2534Err)J2534Dll.Ioctl(ChannelID, (int)IoctlID.FIVE_BAUD_INIT, ptrInput, ptrOutput);
+            if (RetVal == J2534Err.STATUS_NOERROR)
+            {
+                Keyword1 = Marshal.ReadByte(Output.BytePtr, 0);
+                Keyword2 = Marshal.ReadByte(Output.BytePtr, 1);
+            }
+
+            Marshal.FreeHGlobal(ptrInput);
+            Marshal.FreeHGlobal(ptrOutput);
+            Marshal.FreeHGlobal(Input.BytePtr);
+            Marshal.FreeHGlobal(Output.BytePtr);
+
             return RetVal;
         }
 

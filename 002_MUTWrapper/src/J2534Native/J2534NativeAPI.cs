@@ -149,6 +149,40 @@ namespace J2534Native
 
         #region "public methods"
         /// <summary>
+        /// Loads the vendor DLL and binds every delegate to its export. False when the DLL does
+        /// not load or lacks one of the J2534 functions.
+        /// </summary>
+        public bool LoadJ2534Library(string path)
+        {
+            m_pDll = KernelMethods.LoadLibrary(path);
+            if (m_pDll == IntPtr.Zero) return false;
+
+            Open = Bind<PassThruOpen>("PassThruOpen");
+            Close = Bind<PassThruClose>("PassThruClose");
+            Connect = Bind<PassThruConnect>("PassThruConnect");
+            Disconnect = Bind<PassThruDisconnect>("PassThruDisconnect");
+            ReadMsgs = Bind<PassThruReadMsgs>("PassThruReadMsgs");
+            WriteMsgs = Bind<PassThruWriteMsgs>("PassThruWriteMsgs");
+            StartPeriodicMsg = Bind<PassThruStartPeriodicMsg>("PassThruStartPeriodicMsg");
+            StopPeriodicMsg = Bind<PassThruStopPeriodicMsg>("PassThruStopPeriodicMsg");
+            StartMsgFilter = Bind<PassThruStartMsgFilter>("PassThruStartMsgFilter");
+            StopMsgFilter = Bind<PassThruStopMsgFilter>("PassThruStopMsgFilter");
+            SetProgrammingVoltage = Bind<PassThruSetProgrammingVoltage>("PassThruSetProgrammingVoltage");
+            ReadVersion = Bind<PassThruReadVersion>("PassThruReadVersion");
+            GetLastError = Bind<PassThruGetLastError>("PassThruGetLastError");
+            Ioctl = Bind<PassThruIoctl>("PassThruIoctl");
+
+            return new Delegate[] { Open, Close, Connect, Disconnect, ReadMsgs, WriteMsgs, StartPeriodicMsg, StopPeriodicMsg,
+                StartMsgFilter, StopMsgFilter, SetProgrammingVoltage, ReadVersion, GetLastError, Ioctl }.All(d => d != null);
+        }
+
+        private T Bind<T>(string name) where T : class
+        {
+            IntPtr pFunction = KernelMethods.GetProcAddress(m_pDll, name);
+            return pFunction == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<T>(pFunction);
+        }
+
+        /// <summary>
         /// Releases the vendor DLL. Any delegate called after this points into unloaded code.
         /// </summary>
         public bool FreeLibrary()

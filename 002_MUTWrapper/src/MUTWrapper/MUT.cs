@@ -14,7 +14,9 @@ namespace MUTWrapper
     /// device. Its calls block, and some poll with Application.DoEvents, so they are meant to run
     /// on the UI thread.
     /// </summary>
+#if NET5_0_OR_GREATER
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+#endif
     public class MUT
     {
         /// <summary>
