@@ -452,11 +452,11 @@ namespace MUTWrapper
                                         {
 
                                             Thread.Sleep(200); //wait break
-                                            // Walks from index 7 down to 1, so bits go out least
-                                            // significant bit first and index 0 is never sent. For
-                                            // "00010001" the order is 1,0,0,0,1,0,0. A '1'
-                                            // releases the line and a '0' holds break.
-                                            for (int i = 7; i > 0; i--)
+                                            // Walks from index 7 down to 0, so all eight bits go
+                                            // out least significant bit first. For "00010001" the
+                                            // order is 1,0,0,0,1,0,0,0. A '1' releases the line and
+                                            // a '0' holds break.
+                                            for (int i = 7; i >= 0; i--)
                                             {
                                                 if (ECUAddressHex.Substring(i, 1) == "1")
                                                 {
@@ -468,9 +468,7 @@ namespace MUTWrapper
                                                 }
                                                 Thread.Sleep(200); // to be able to see each bit transition
                                             }
-                                            status = _FTDIdevice.SetBreak(true); // Stop bit
-                                            Thread.Sleep(200);
-                                            status = _FTDIdevice.SetBreak(false); // Start bit
+                                            status = _FTDIdevice.SetBreak(false); // Stop bit
 
                                             // Waits up to 2000 ms for the 0x55 sync byte from the
                                             // ECU. The check happens only after each Read returns,
@@ -915,9 +913,9 @@ namespace MUTWrapper
                 }
                 else
                 {
-                    // Takes the second-to-last byte read. For example, with 2 bytes read it
-                    // returns inBuffer[0].
-                    return (inBuffer[readbytes - 2]);
+                    // The adapter reads back the byte it sent, so the unit's answer is the last
+                    // byte read. For example, with 2 bytes read it returns inBuffer[1].
+                    return (inBuffer[readbytes - 1]);
                 }
 
             }
@@ -967,7 +965,12 @@ namespace MUTWrapper
         //------------------------------------------------------------------------------
         private byte[] SendFTDIArray(byte[] Values)
         {
-            return (Values);
+            byte[] Result = new byte[Values.Length];
+            for (int x = 0; x < Values.Length; x++)
+            {
+                Result[x] = SendFTDIByte(Values[x]);
+            }
+            return (Result);
         }
 
         //------------------------------------------------------------------------------
