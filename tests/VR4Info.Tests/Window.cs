@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using VR4Info;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -58,6 +59,42 @@ namespace VR4Info.Tests
     public static class StandIns
     {
         public static readonly string Stubs = FindStubs(AppDomain.CurrentDomain.BaseDirectory);
+        private const string Devices = @"SOFTWARE\PassThruSupport.04.04";
+
+        /// <summary>
+        /// Mono reads MONO_REGISTRY_PATH once, so the tests get a copy of stubs/registry that
+        /// NoDevice may change.
+        /// </summary>
+        static StandIns()
+        {
+            string registry = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "registry"), "*", SearchOption.AllDirectories))
+            {
+                string copy = registry + file.Substring(Stubs.Length + "registry".Length + 1);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        }
+
+        /// <summary>
+        /// Takes the stand-in device out of the registry until disposed.
+        /// </summary>
+        public static IDisposable NoDevice()
+        {
+            RegistryKey devices = Registry.LocalMachine.OpenSubKey(Devices, true);
+            string name = devices.GetSubKeyNames()[0];
+            object library = devices.OpenSubKey(name).GetValue("FunctionLibrary");
+            devices.DeleteSubKeyTree(name);
+            return new Restore(() => devices.CreateSubKey(name).SetValue("FunctionLibrary", library));
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _restore;
+            public Restore(Action restore) { _restore = restore; }
+            public void Dispose() { _restore(); }
+        }
 
         public static void UseCar(params string[] lines)
         {

@@ -42,8 +42,8 @@ namespace J2534
         /// </summary>
         public bool FreeLibrary()
         {
-            // Only valid after LoadLibrary, which creates J2534Dll.
-            return J2534Dll.FreeLibrary();
+            // Nothing to free before LoadLibrary, which creates J2534Dll.
+            return J2534Dll != null && J2534Dll.FreeLibrary();
         }
 
 
@@ -323,7 +323,7 @@ namespace J2534
 			IntPtr ptrDLLVersion = Marshal.AllocHGlobal(80);
 			IntPtr ptrAPIVersion = Marshal.AllocHGlobal(80);
 
-			RetVal = (J2534Err)J2534Dll.ReadVersion(DeviceID, ptrAPIVersion, ptrDLLVersion, ptrFirmwareVersion);
+			RetVal = (J2534Err)J2534Dll.ReadVersion(DeviceID, ptrFirmwareVersion, ptrDLLVersion, ptrAPIVersion);
 
 			// The strings are only replaced on success; on any error the ref arguments keep the
 			// caller's values.

@@ -125,9 +125,9 @@ namespace J2534Native
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate int PassThruReadVersion(
             int DeviceID, 
-            IntPtr pApiVersion, 
+            IntPtr pFirmwareVersion, 
             IntPtr pDllVersion, 
-            IntPtr pFirmwareVersion);
+            IntPtr pApiVersion);
         public PassThruReadVersion ReadVersion;
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]

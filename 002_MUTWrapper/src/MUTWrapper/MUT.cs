@@ -218,11 +218,12 @@ namespace MUTWrapper
             }
             else
             {
-                // In reflash mode the connection is reported as successful whatever the reflash
-                // setup returned.
                 ConnectReflashMode();
-                Connected = true;
-                ThrowConnectionSuccessfulEvent();
+                if (_Status.Error == J2534.J2534Err.STATUS_NOERROR)
+                {
+                    Connected = true;
+                    ThrowConnectionSuccessfulEvent();
+                }
             }
 
             ExecutingCommand = false;
@@ -569,7 +570,7 @@ namespace MUTWrapper
                 {
                     ThrowStatusChangedEvent();
                     // Open the device
-                    _Status.Step = Step.LOAD_LIBRARY;
+                    _Status.Step = Step.OPEN_DEVICE;
                     status = _passThruDevice.Open(_DeviceID);
                     if (status != J2534.J2534Err.STATUS_NOERROR)
                     {
@@ -744,7 +745,7 @@ namespace MUTWrapper
                 {
                     ThrowStatusChangedEvent();
                     // Open the device
-                    _Status.Step = Step.LOAD_LIBRARY;
+                    _Status.Step = Step.OPEN_DEVICE;
                     status = _passThruDevice.Open(_DeviceID);
                     if (status != J2534.J2534Err.STATUS_NOERROR)
                     {
@@ -999,17 +1000,18 @@ namespace MUTWrapper
             }
 
             status = _passThruDevice.WriteMsgs(_ChannelID, ref TxMsgs, TxMsgs.Length, 500);
-            // Requests one reply message per byte sent. Result is sized by the count actually
-            // returned.
-            numMsgs = Values.Length;
+            // Each answer comes as a start-of-message indication and then the answer, so two
+            // messages are requested per byte sent and the data of every second one is kept.
+            // Result is sized by the count actually returned.
+            numMsgs = Values.Length * 2;
 
             RxMsgs = new PASSTHRU_MSG[numMsgs];
             status = _passThruDevice.ReadMsgs(_ChannelID, ref RxMsgs, ref numMsgs, 500);
-            Result = new byte[numMsgs];
+            Result = new byte[numMsgs / 2];
 
-            for (int i = 0; i < RxMsgs.Length; i++)
+            for (int i = 0; i < Result.Length; i++)
             {
-                Result[i] = RxMsgs[i].Data[0];
+                Result[i] = RxMsgs[i * 2 + 1].Data[0];
             }
             return (Result);
         }
