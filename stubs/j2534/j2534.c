@@ -106,14 +106,14 @@ int32_t PassThruOpen(void *pName, uint32_t *pDeviceID)
 
 int32_t PassThruClose(uint32_t DeviceID)
 {
-    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device not open");
+    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device id not open");
     opened = connected = 0;
     return STATUS_NOERROR;
 }
 
 int32_t PassThruConnect(uint32_t DeviceID, uint32_t ProtocolID, uint32_t Flags, uint32_t BaudRate, uint32_t *pChannelID)
 {
-    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device not open");
+    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device id not open");
     if (pChannelID == NULL) return ERR_NULL_PARAMETER;
     connected = 1;
     protocol = ProtocolID;
@@ -195,7 +195,7 @@ int32_t PassThruStopMsgFilter(uint32_t ChannelID, uint32_t MsgID)
 /* Pin 1 can be grounded or off; the AUX pin (0) takes 5000-20000 millivolts or off. */
 int32_t PassThruSetProgrammingVoltage(uint32_t DeviceID, uint32_t PinNumber, uint32_t Voltage)
 {
-    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device not open");
+    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device id not open");
     if (PinNumber == 1 && (Voltage == SHORT_TO_GROUND || Voltage == VOLTAGE_OFF)) return STATUS_NOERROR;
     if (PinNumber == 0 && (Voltage == VOLTAGE_OFF || (Voltage >= 5000 && Voltage <= 20000))) return STATUS_NOERROR;
     return fail(ERR_PIN_INVALID, "pin or voltage not supported");
@@ -203,7 +203,7 @@ int32_t PassThruSetProgrammingVoltage(uint32_t DeviceID, uint32_t PinNumber, uin
 
 int32_t PassThruReadVersion(uint32_t DeviceID, char *pFirmwareVersion, char *pDllVersion, char *pApiVersion)
 {
-    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device not open");
+    if (!opened || DeviceID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device id not open");
     strcpy(pFirmwareVersion, "stand-in firmware 1.0");
     strcpy(pDllVersion, "stand-in driver 1.0");
     strcpy(pApiVersion, "04.04");
@@ -220,7 +220,7 @@ int32_t PassThruGetLastError(char *pErrorDescription)
 int32_t PassThruIoctl(uint32_t ChannelID, uint32_t IoctlID, void *pInput, void *pOutput)
 {
     if (IoctlID == READ_VBATT) {
-        if (!opened || ChannelID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device not open");
+        if (!opened || ChannelID != DEVICE_ID) return fail(ERR_INVALID_DEVICE_ID, "device id not open");
         if (pOutput == NULL) return ERR_NULL_PARAMETER;
         *(uint32_t *)pOutput = battery;
         return STATUS_NOERROR;

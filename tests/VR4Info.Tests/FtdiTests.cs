@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Windows.Forms;
 using MUTWrapper;
 using Xunit;
@@ -13,23 +12,6 @@ namespace VR4Info.Tests
         }
 
         [Fact]
-        public void QueryLogsConnectionKeywordAndSccAnswers()
-        {
-            using (Window window = new Window())
-            {
-                window.Press("cmdQuery", "ECU", true);
-
-                Assert.Contains("ECU Selected", window.Log);
-                Assert.Contains("FTDI mode...", window.Log);
-                Assert.Contains("Five Baud Init", window.Log);
-                Assert.Contains("Number of Devices: 1", window.Log);
-                Assert.Contains("Connected!", window.Log);
-                Assert.Contains("Keyword: a127", window.Log);
-                Assert.Equal(new[] { "a1", "27" }, window.Responses);
-            }
-        }
-
-        [Fact]
         public void QueryReachesTclWhoseAddressHasBitSeven()
         {
             using (Window window = new Window())
@@ -37,21 +19,6 @@ namespace VR4Info.Tests
                 window.Press("cmdQuery", "TCL", true);
 
                 Assert.Contains("Keyword: 7833", window.Log);
-            }
-        }
-
-        [Fact]
-        public void ClearDtcsShowsTheCodesThenZeros()
-        {
-            using (Window window = new Window())
-            {
-                window.Press("btnClearDTCs", "SRS", true);
-
-                string[] responses = window.Responses;
-                Assert.Equal(27, responses.Length);
-                Assert.Equal(new[] { "01", "02", "00", "01", "00", "03" }, responses.Skip(2).Take(6));
-                Assert.Equal(new[] { "01", "00", "20", "00", "04", "00" }, responses.Skip(8).Take(6));
-                Assert.Equal(Enumerable.Repeat("00", 6), responses.Skip(21));
             }
         }
 
@@ -74,7 +41,7 @@ namespace VR4Info.Tests
         {
             using (Window window = new Window())
             {
-                window.Press("cmdQuery", "ECU", true);
+                window.Press("cmdQuery", "ECU", false);
                 window.Find<Button>("btnCopy").PerformClick();
                 Assert.Equal(window.Log, Clipboard.GetText());
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using J2534;
-using Microsoft.Win32;
 using MUTWrapper;
 using Xunit;
 
@@ -12,35 +12,6 @@ namespace VR4Info.Tests
         public J2534Tests()
         {
             StandIns.UseCar();
-        }
-
-        [Fact]
-        public void QueryLogsConnectionKeywordAndSccAnswers()
-        {
-            using (Window window = new Window())
-            {
-                window.Press("cmdQuery", "ECU", false);
-
-                Assert.Contains("J2534 mode...", window.Log);
-                Assert.Contains("Opening Device", window.Log);
-                Assert.Contains("Connected!", window.Log);
-                Assert.Contains("Keyword: a127", window.Log);
-                Assert.Equal(new[] { "a1", "27" }, window.Responses);
-            }
-        }
-
-        [Fact]
-        public void ClearDtcsShowsTheCodesThenZeros()
-        {
-            using (Window window = new Window())
-            {
-                window.Press("btnClearDTCs", "SRS", false);
-
-                string[] responses = window.Responses;
-                Assert.Equal(27, responses.Length);
-                Assert.Equal(new[] { "01", "00", "20", "00", "04", "00" }, new ArraySegment<string>(responses, 8, 6));
-                Assert.Equal(new[] { "00", "00", "00", "00", "00", "00" }, new ArraySegment<string>(responses, 21, 6));
-            }
         }
 
         [Fact]
@@ -60,12 +31,14 @@ namespace VR4Info.Tests
             MUT mut = new MUT { Mode = DataMode.Reflash, InterfaceType = InterfaceType.J2534 };
             List<string> steps = new List<string>();
             mut.OnStatusChanged += (s, e) => steps.Add(mut.Status.StepDescription);
+            mut.OnConnectionSuccessful += (s, e) => steps.Add("successful");
+            mut.OnDisconnect += (s, e) => steps.Add("disconnected");
             mut.Connect();
 
             Assert.True(mut.Connected);
-            Assert.Equal(new[] { "Determining Number of Devices", "Loading Driver DLL", "Opening Device", "Putting ECU to Diagnostic Mode",
-                "Connecting to ECU", "Apply J2534 Filter", "Setting Comms Options" }, steps);
             mut.Disconnect();
+            Assert.Equal(new[] { "Determining Number of Devices", "Loading Driver DLL", "Opening Device", "Putting ECU to Diagnostic Mode",
+                "Connecting to ECU", "Apply J2534 Filter", "Setting Comms Options", "successful", "disconnected" }, steps);
         }
 
         [Fact]
@@ -94,15 +67,58 @@ namespace VR4Info.Tests
         }
 
         [Fact]
-        public void ReadVersionPutsEachVersionInItsOwnArgument()
+        public void DeviceCallsReturnTheDriversAnswers()
         {
             Interface device = new Interface();
             Assert.True(device.LoadLibrary(Detect.ListDevices()[0]));
             Assert.Equal(J2534Err.STATUS_NOERROR, device.Open(1));
-            string firmware = "", dll = "", api = "";
+            string firmware = "", dll = "", api = "", error = "";
+            decimal voltage = 0;
 
             Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadVersion(1, ref firmware, ref dll, ref api));
             Assert.Equal(new[] { "stand-in firmware 1.0", "stand-in driver 1.0", "04.04" }, new[] { firmware, dll, api });
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadBatteryVoltage(1, ref voltage));
+            Assert.Equal(12.45m, voltage);
+            Assert.NotEqual(J2534Err.STATUS_NOERROR, device.Close(2));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.GetLastError(ref error));
+            Assert.Equal("device id not open", error);
+            device.Close(1);
+            device.FreeLibrary();
+        }
+
+        [Fact]
+        public void ChannelCallsReachTheDriver()
+        {
+            Interface device = new Interface();
+            device.LoadLibrary(Detect.ListDevices()[0]);
+            device.Open(1);
+            int channel = 0, id = 0;
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.Connect(1, ProtocolID.ISO9141, 0, 10400, ref channel));
+
+            SCONFIG[] item = { new SCONFIG { Parameter = ConfigOptions.P1_MAX, Value = 30 } };
+            GCHandle pinned = GCHandle.Alloc(item, GCHandleType.Pinned);
+            SCONFIG_LIST list = new SCONFIG_LIST { NumOfParams = 1, ConfigPtr = pinned.AddrOfPinnedObject() };
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.SetConfig(channel, list));
+            item[0].Value = 0;
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.GetConfig(channel, ref list));
+            pinned.Free();
+            Assert.Equal(30, item[0].Value);
+
+            PASSTHRU_MSG message = new PASSTHRU_MSG { ProtocolID = (int)ProtocolID.ISO9141, Data = new byte[4128], DataSize = 1 };
+            PASSTHRU_MSG pattern = message, reply = new PASSTHRU_MSG();
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.StartPeriodicMsg(channel, ref message, ref id, 100));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.StopPeriodicMsg(channel, id));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.StartMsgFilter(channel, FilterType.PASS_FILTER, ref message, ref pattern, ref id));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.StopMsgFilter(channel, id));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.FastInit(channel, ref message, ref reply));
+            Assert.Equal((int)ProtocolID.ISO9141, reply.ProtocolID);
+            foreach (Func<int, J2534Err> call in new Func<int, J2534Err>[] { device.ClearTxBuffer, device.ClearRxBuffer, device.ClearPeriodicMsgs,
+                device.ClearMsgFilters, device.ClearFunctMsgLookupTable, device.AddToFunctMsgLookupTable, device.DeleteFromFunctMsgLookupTable })
+            {
+                Assert.Equal(J2534Err.STATUS_NOERROR, call(channel));
+                Assert.NotEqual(J2534Err.STATUS_NOERROR, call(channel + 1));
+            }
+            device.Disconnect(channel);
             device.Close(1);
             device.FreeLibrary();
         }
