@@ -19,11 +19,15 @@ static class Program
         mut.OnDisconnect += (s, e) => Console.WriteLine("Disconnected");
 
         mut.Connect();
-        Console.WriteLine("ECUID: " + mut.ECUID);
-        byte[] answers = mut.SendMUTArray(args.Skip(1).Select(Change.HexToByte).ToArray());
-        Console.WriteLine("SendMUTArray: " + string.Join(" ", answers.Select(Change.ByteToHex)));
-        Console.WriteLine("GetBatteryVoltage: " + mut.GetBatteryVoltage() + " V");
-        mut.Disconnect();
+        if (mut.Connected)
+        {
+            Console.WriteLine("ECUID: " + mut.ECUID);
+            byte[] answers = mut.SendMUTArray(args.Skip(1).Select(Change.HexToByte).ToArray());
+            Console.WriteLine("SendMUTArray: " + string.Join(" ", answers.Select(Change.ByteToHex)));
+            // The driver is only loaded while connected.
+            Console.WriteLine("GetBatteryVoltage: " + mut.GetBatteryVoltage() + " V");
+            mut.Disconnect();
+        }
 
         Console.WriteLine("Reflash mode:");
         mut.Mode = DataMode.Reflash;
