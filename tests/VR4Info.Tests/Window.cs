@@ -13,7 +13,7 @@ namespace VR4Info.Tests
     /// <summary>
     /// frmMain shown as Program shows it, with its controls found by name.
     /// </summary>
-    public sealed class Window : System.IDisposable
+    public sealed class Window : IDisposable
     {
         public readonly frmMain Form = new frmMain();
 
