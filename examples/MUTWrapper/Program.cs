@@ -2,6 +2,7 @@
 // J2534.Interface's device and channel calls, each with the device's answer.
 // Usage: MUTWrapperExample <ECU|TCU|SRS|AYC|ABS|TCL> [hex byte ...]
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using CommonRoutines;
@@ -35,9 +36,10 @@ static class Program
         mut.Disconnect();
 
         // MUT opens the device under the number of devices found, as here.
-        int deviceID = Detect.ListDevices().Count;
+        List<J2534Device> devices = Detect.ListDevices();
+        int deviceID = devices.Count;
         Interface device = new Interface();
-        Console.WriteLine("LoadLibrary: " + device.LoadLibrary(Detect.ListDevices()[0]));
+        Console.WriteLine("LoadLibrary: " + device.LoadLibrary(devices[0]));
         Print("Open", device.Open(deviceID));
         string firmware = "", dll = "", api = "", error = "";
         Print("ReadVersion", device.ReadVersion(deviceID, ref firmware, ref dll, ref api), firmware + " / " + dll + " / " + api);
