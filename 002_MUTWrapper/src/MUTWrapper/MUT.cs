@@ -893,12 +893,17 @@ namespace MUTWrapper
             else
             {
                 uint rxbytes = 0;
-                // Waits without a timeout until at least one byte is waiting in the receive
-                // buffer.
+                // Waits up to 2000 ms, the read timeout, until at least one byte is waiting in the
+                // receive buffer.
+                Stopwatch Time = Stopwatch.StartNew();
                 do
                 {
                     status = _FTDIdevice.GetRxBytesAvailable(ref rxbytes);
                     if (status != FTDI.FT_STATUS.FT_OK)
+                    {
+                        return (255);
+                    }
+                    if (rxbytes < 1 && Time.ElapsedMilliseconds >= 2000)
                     {
                         return (255);
                     }
