@@ -2,7 +2,6 @@
 // J2534.Interface's device and channel calls, each with the device's answer.
 // Usage: MUTWrapperExample <ECU|TCU|SRS|AYC|ABS|TCL> [hex byte ...]
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using CommonRoutines;
@@ -35,12 +34,11 @@ static class Program
         mut.Connect();
         mut.Disconnect();
 
-        // MUT opens the device under the number of devices found, as here.
-        List<J2534Device> devices = Detect.ListDevices();
-        int deviceID = devices.Count;
+        // Open gives back the device id that the driver assigns, for the calls that follow.
+        int deviceID = 0;
         Interface device = new Interface();
-        Console.WriteLine("LoadLibrary: " + device.LoadLibrary(devices[0]));
-        Print("Open", device.Open(deviceID));
+        Console.WriteLine("LoadLibrary: " + device.LoadLibrary(Detect.ListDevices()[0]));
+        Print("Open", device.Open(ref deviceID), "id " + deviceID);
         string firmware = "", dll = "", api = "", error = "";
         Print("ReadVersion", device.ReadVersion(deviceID, ref firmware, ref dll, ref api), firmware + " / " + dll + " / " + api);
         Print("Close(99)", device.Close(99));

@@ -37,7 +37,8 @@ typedef struct { uint32_t NumOfBytes; unsigned char *BytePtr; } SBYTE_ARRAY;
 
 typedef struct { int present; uint32_t baud; unsigned char keyword1, keyword2, answers[256]; } UNIT;
 
-#define DEVICE_ID 1
+/* The id PassThruOpen assigns, unrelated to how many devices are registered. */
+#define DEVICE_ID 0x10
 #define CHANNEL_ID 1
 #define QUEUE_SIZE 64
 

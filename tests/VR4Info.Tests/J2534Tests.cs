@@ -71,18 +71,19 @@ namespace VR4Info.Tests
         {
             Interface device = new Interface();
             Assert.True(device.LoadLibrary(Detect.ListDevices()[0]));
-            Assert.Equal(J2534Err.STATUS_NOERROR, device.Open(1));
+            int deviceID = 0;
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.Open(ref deviceID));
             string firmware = "", dll = "", api = "", error = "";
             decimal voltage = 0;
 
-            Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadVersion(1, ref firmware, ref dll, ref api));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadVersion(deviceID, ref firmware, ref dll, ref api));
             Assert.Equal(new[] { "stand-in firmware 1.0", "stand-in driver 1.0", "04.04" }, new[] { firmware, dll, api });
-            Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadBatteryVoltage(1, ref voltage));
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.ReadBatteryVoltage(deviceID, ref voltage));
             Assert.Equal(12.45m, voltage);
-            Assert.NotEqual(J2534Err.STATUS_NOERROR, device.Close(2));
+            Assert.NotEqual(J2534Err.STATUS_NOERROR, device.Close(deviceID + 1));
             Assert.Equal(J2534Err.STATUS_NOERROR, device.GetLastError(ref error));
             Assert.Equal("device id not open", error);
-            device.Close(1);
+            device.Close(deviceID);
             device.FreeLibrary();
         }
 
@@ -91,9 +92,9 @@ namespace VR4Info.Tests
         {
             Interface device = new Interface();
             device.LoadLibrary(Detect.ListDevices()[0]);
-            device.Open(1);
-            int channel = 0, id = 0;
-            Assert.Equal(J2534Err.STATUS_NOERROR, device.Connect(1, ProtocolID.ISO9141, 0, 10400, ref channel));
+            int deviceID = 0, channel = 0, id = 0;
+            device.Open(ref deviceID);
+            Assert.Equal(J2534Err.STATUS_NOERROR, device.Connect(deviceID, ProtocolID.ISO9141, 0, 10400, ref channel));
 
             SCONFIG[] item = { new SCONFIG { Parameter = ConfigOptions.P1_MAX, Value = 30 } };
             GCHandle pinned = GCHandle.Alloc(item, GCHandleType.Pinned);
@@ -119,7 +120,7 @@ namespace VR4Info.Tests
                 Assert.NotEqual(J2534Err.STATUS_NOERROR, call(channel + 1));
             }
             device.Disconnect(channel);
-            device.Close(1);
+            device.Close(deviceID);
             device.FreeLibrary();
         }
     }

@@ -50,9 +50,9 @@ namespace J2534
         /// <summary>
         /// Opens a connection to the PassThru interface.  This function must be successfully completed before any other API function can be used.
         /// </summary>
-        /// <param name="DeviceID"></param>
+        /// <param name="DeviceID">Output: the device ID the driver assigns</param>
         /// <returns>J2534Err</returns>
-        public J2534Err Open(int DeviceID)
+        public J2534Err Open(ref int DeviceID)
         {
             J2534Err RetVal = J2534Err.STATUS_NOERROR;
 

@@ -24,8 +24,8 @@ namespace MUTWrapper
         /// </summary>
         protected bool _KeepAlives = false;
         /// <summary>
-        /// In J2534 mode this holds the detected device count, and that count is passed to Open as
-        /// the device id. A value of 0 tells Disconnect that no device was opened.
+        /// In J2534 mode this holds the detected device count until Open replaces it with the device
+        /// id the driver assigns. A value of 0 tells Disconnect that no device was opened.
         /// </summary>
         private int _DeviceID = 0;
         /// <summary>
@@ -547,7 +547,7 @@ namespace MUTWrapper
             List<J2534Device> deviceList = J2534.Detect.ListDevices();
             _Status.Step = Step.NUMBER_OF_DEVICES;
 
-            // The count is used directly as the device id handed to Open.
+            // The count stands in for the device id until Open returns the driver's.
             _DeviceID = deviceList.Count; 
             if (_DeviceID == 0)
             {
@@ -571,7 +571,7 @@ namespace MUTWrapper
                     ThrowStatusChangedEvent();
                     // Open the device
                     _Status.Step = Step.OPEN_DEVICE;
-                    status = _passThruDevice.Open(_DeviceID);
+                    status = _passThruDevice.Open(ref _DeviceID);
                     if (status != J2534.J2534Err.STATUS_NOERROR)
                     {
                         _Status.Error = J2534.J2534Err.ERR_FAILED;
@@ -746,7 +746,7 @@ namespace MUTWrapper
                     ThrowStatusChangedEvent();
                     // Open the device
                     _Status.Step = Step.OPEN_DEVICE;
-                    status = _passThruDevice.Open(_DeviceID);
+                    status = _passThruDevice.Open(ref _DeviceID);
                     if (status != J2534.J2534Err.STATUS_NOERROR)
                     {
                         _Status.Error = J2534.J2534Err.ERR_FAILED;
