@@ -985,8 +985,8 @@ namespace MUTWrapper
         private byte[] SendJ2534Array(byte[] Values)
         {
             J2534.J2534Err status;
-            // Holds at most 8 outgoing bytes, and more than 8 throws here. All 8 slots are passed
-            // to WriteMsgs, including those left unset when Values is shorter.
+            // Holds at most 8 outgoing bytes, and more than 8 throws here. Only the slots set below
+            // are counted for WriteMsgs; those left unset when Values is shorter are not sent.
             PASSTHRU_MSG[] TxMsgs = new PASSTHRU_MSG[8];
             PASSTHRU_MSG[] RxMsgs;
             PASSTHRU_MSG TxMsg;
@@ -1004,7 +1004,7 @@ namespace MUTWrapper
                 TxMsgs[x] = TxMsg;
             }
 
-            status = _passThruDevice.WriteMsgs(_ChannelID, ref TxMsgs, TxMsgs.Length, 500);
+            status = _passThruDevice.WriteMsgs(_ChannelID, ref TxMsgs, Values.Length, 500);
             // Each answer comes as a start-of-message indication and then the answer, so two
             // messages are requested per byte sent and the data of every second one is kept.
             // Result is sized by the count actually returned.
