@@ -207,7 +207,11 @@ namespace VR4Info
 
         private void btnCopy_Click(object sender, EventArgs e)
         {
-            Clipboard.SetText(txtLog.Text);
+            // The clipboard takes no empty text, so an empty log copies nothing.
+            if (txtLog.Text != string.Empty)
+            {
+                Clipboard.SetText(txtLog.Text);
+            }
         }
 
         private void btnClearDTCs_Click(object sender, EventArgs e)
