@@ -7,13 +7,13 @@ namespace CommonRoutines
     {
         public static string ByteToHex(Byte Value)
         {
-            return String.Format("{0:x2}", Convert.ToUInt32(Value)); ;
+            return String.Format("{0:x2}", Value);
         }
         public static string IntToHex(int Value)
         {
             // Negative values throw OverflowException in Convert.ToUInt32. "x2" pads to at least
             // two digits, so 300 gives "12c".
-            return String.Format("{0:x2}", Convert.ToUInt32(Value)); ;
+            return String.Format("{0:x2}", Convert.ToUInt32(Value));
         }
 
         public static Byte HexToByte(String Value)

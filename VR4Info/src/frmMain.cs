@@ -79,7 +79,7 @@ namespace VR4Info
                     AppendLog("TCL Selected");
                     break;
                 default:
-                    MessageBox.Show($"Control unit not selected!");
+                    MessageBox.Show("Control unit not selected!");
                     return;
             }
 

@@ -426,7 +426,7 @@ namespace J2534
 
             // Millivolts are converted to volts, e.g. 12450 becomes 12.450. The value is read even
             // when the call fails, so check RetVal before trusting it.
-            voltage = (decimal)Marshal.ReadInt32(ptrBatteryVoltage) / (decimal)1000;
+            voltage = Marshal.ReadInt32(ptrBatteryVoltage) / 1000m;
 
             Marshal.FreeHGlobal(ptrBatteryVoltage);
 

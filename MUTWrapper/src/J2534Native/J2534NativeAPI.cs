@@ -187,8 +187,7 @@ namespace J2534Native
         /// </summary>
         public bool FreeLibrary()
         {
-            bool bFreed = KernelMethods.FreeLibrary(m_pDll);
-            return (bFreed);
+            return KernelMethods.FreeLibrary(m_pDll);
         }
         #endregion
     }
