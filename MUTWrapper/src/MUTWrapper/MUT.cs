@@ -175,7 +175,6 @@ namespace MUTWrapper
             // Both the Step and Error fields are reset before each attempt. Without that, an error
             // from a previous attempt would block the ECU ID read below.
             ExecutingCommand = true;
-            MUTStatus _status = new MUTStatus();
             _Status.Step = MUTWrapper.Step.NO_ERROR;
             _Status.Error = J2534.J2534Err.STATUS_NOERROR;
 
@@ -262,7 +261,7 @@ namespace MUTWrapper
 
                 // All ids and keywords are cleared so that a second Disconnect, for example one
                 // reached through a failed connect, skips the device calls.
-                bool bFreed = _passThruDevice.FreeLibrary();
+                _passThruDevice.FreeLibrary();
                 _DeviceID = 0;
                 _ChannelID = 0;
                 bKeyword1 = 0;
@@ -280,7 +279,7 @@ namespace MUTWrapper
         public decimal GetBatteryVoltage()
         {
             decimal result = 0;
-            J2534.J2534Err status = _passThruDevice.ReadBatteryVoltage(_DeviceID, ref result);
+            _passThruDevice.ReadBatteryVoltage(_DeviceID, ref result);
             return result;
         }
 
@@ -435,7 +434,7 @@ namespace MUTWrapper
                                         // The address is written as an 8-character binary string,
                                         // most significant bit first. For example, 0x11 becomes
                                         // "00010001".
-                                        string ECUAddressHex = Convert.ToString((byte)this.ECUAddress,  2).PadLeft(8, '0');
+                                        string ECUAddressBits = Convert.ToString((byte)this.ECUAddress,  2).PadLeft(8, '0');
 
                                         //5 baud address init
                                         _Status.Step = Step.FIVE_BAUD_INIT;
@@ -459,7 +458,7 @@ namespace MUTWrapper
                                             // a '0' holds break.
                                             for (int i = 7; i >= 0; i--)
                                             {
-                                                if (ECUAddressHex.Substring(i, 1) == "1")
+                                                if (ECUAddressBits.Substring(i, 1) == "1")
                                                 {
                                                     status = _FTDIdevice.SetBreak(false);
                                                 }
